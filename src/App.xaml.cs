@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace LikeChecker
+{
+    public partial class App : Application
+    {
+    }
+}
