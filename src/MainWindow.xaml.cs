@@ -21,7 +21,7 @@ namespace LikeChecker
         string token = "YOUR_ACCESS_TOKEN";
         bool authorized;
         bool working;
-        bool canceling;
+        static bool canceling;
 
         System.Xml.XmlDocument xml;
         System.Xml.XmlNode node;
@@ -200,7 +200,7 @@ namespace LikeChecker
             }
             catch (Exception)
             {
-                if (!((MainWindow)Application.Current.MainWindow).canceling)
+                if (!canceling)
                     MessageBox.Show("Сервер API Вконтакте по каким-то причинам недоступен", "", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return null;
             }
