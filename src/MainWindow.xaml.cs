@@ -117,10 +117,10 @@ namespace LikeChecker
                 WebClient wc = new WebClient();
                 Version c_version = new Version(FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion);
                 this.Dispatcher.Invoke(new Action(() => { this.Title += c_version.ToString(); }));
-                Version n_version = new Version(wc.DownloadString("http://www.ixbero.example/programs/versions.txt").Split(':')[3]);
+                Version n_version = new Version(wc.DownloadString("https://www.ixbero.example/programs/versions.txt").Split(':')[3]);
                 if (n_version > c_version)
                 {
-                    wc.DownloadFile("http://www.ixbero.example/programs/updater.exe", "updater.exe");
+                    wc.DownloadFile("https://www.ixbero.example/programs/updater.exe", "updater.exe");
                     File.SetAttributes("updater.exe", FileAttributes.Hidden);
                     Process.Start("updater.exe", "\"" + "VK LikeChecker.exe" + "\"");
                     this.Dispatcher.Invoke(new Action(() => { this.Title += " *"; }));
