@@ -487,7 +487,9 @@ namespace LikeChecker
                 {
                     int offset = offs * 23;
                     string url = "https://api.vk.com/method/execute.checkwall.xml?oid=" + pages[page] + "&uid=" + id.ToString() + "&offset=" + offset.ToString() + "&hr=" + hours.ToString() + "&access_token=" + token; 
-                    while ((xml = GetXML(url)) == null) Thread.Sleep(350);
+                    int tries = 0;
+                    while ((xml = GetXML(url)) == null && ++tries < 5) Thread.Sleep(350);
+                    if (xml == null) break; //Стена недоступна - переход к следующей странице
                     foreach (XmlNode item in xml.GetElementsByTagName("item"))
                     {
                         if (item.InnerText != "time mismatch")
