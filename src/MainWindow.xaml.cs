@@ -66,6 +66,7 @@ namespace LikeChecker
             });
             link_Up.Click += new RoutedEventHandler((object sender, RoutedEventArgs e) =>
                 {
+                    if (working) return; //Во время проверки назад не уйти
                     GetRandomString();
                     MoveGrid(0, 250, grid_Main);
                     text_ID.Text = "";
@@ -313,6 +314,7 @@ namespace LikeChecker
 
         private void RoundShapeButton_PreviewMouseDown_1(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            if (working) return; //pages и xml заняты идущей проверкой
             string url = "https://api.vk.com/method/users.get.xml?user_ids=" + text_ID.Text + "&fields=photo_200,photo_100,sex";
             xml = GetXML(url);
             if (xml != null)
