@@ -444,6 +444,7 @@ namespace LikeChecker
 
         void btn_Start_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            if (working) return; //Enter в поле часов во время проверки
             working = true;
             if (text_Hours.Text == "")
                 text_Hours.Text = "24";
