@@ -221,6 +221,7 @@ namespace LikeChecker
                 node.AppendChild(item);
                 doc = newdoc;
             }
+            response.Close();
             if (doc.SelectNodes("error").Count != 0)
                 return null;
             return doc;
