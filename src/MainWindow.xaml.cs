@@ -438,16 +438,17 @@ namespace LikeChecker
 
         private void text_NumsOnly_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            if (text_Hours.Text == "") return;
-            label_SetHours.Text = "За " + GetNumEnding(int.Parse(text_Hours.Text), new string[] { "последний", "последние", "последние" }) +
-                                  "         " + GetNumEnding(int.Parse(text_Hours.Text), new string[] { "час", "часа", "часов" });
+            int num;
+            if (!int.TryParse(text_Hours.Text, out num)) return;
+            label_SetHours.Text = "За " + GetNumEnding(num, new string[] { "последний", "последние", "последние" }) +
+                                  "         " + GetNumEnding(num, new string[] { "час", "часа", "часов" });
         }
 
         void btn_Start_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             if (working) return; //Enter в поле часов во время проверки
             working = true;
-            if (text_Hours.Text == "")
+            if (!int.TryParse(text_Hours.Text, out hours))
                 text_Hours.Text = "24";
             btn_Save.Visibility = System.Windows.Visibility.Hidden;
             listbox_Links.Visibility = System.Windows.Visibility.Visible;
