@@ -255,13 +255,12 @@ namespace LikeChecker
                 return;
             foreach (XmlNode item in doc.GetElementsByTagName("user"))
             {
-                Action act = null;
                 try
                 {
                     string photo = item.SelectSingleNode("photo_50").InnerText;
                     string name = item.SelectSingleNode("first_name").InnerText + " " + item.SelectSingleNode("last_name").InnerText;
                     string id = item.SelectSingleNode("uid").InnerText;
-                    this.Dispatcher.Invoke(act = new Action(() => { list_Friends.Items.Add(new FriendItem(photo, name, id)); }));
+                    this.Dispatcher.Invoke(new Action(() => { list_Friends.Items.Add(new FriendItem(photo, name, id)); }));
                 }
                  catch (Exception) { }
             }
