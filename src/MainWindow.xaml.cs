@@ -88,7 +88,7 @@ namespace LikeChecker
             listbox_Links.SelectionChanged += new SelectionChangedEventHandler((object sender, SelectionChangedEventArgs e) =>
                 {
                     if (listbox_Links.Items.Count != 0)
-                        Process.Start(((ListBoxItem)listbox_Links.SelectedItem).Content.ToString());;
+                        Process.Start(((ListBoxItem)listbox_Links.SelectedItem).Content.ToString());
                 });
             btn_Save.PreviewMouseDown += new System.Windows.Input.MouseButtonEventHandler((object sender, System.Windows.Input.MouseButtonEventArgs e) =>
                 {
