@@ -293,7 +293,7 @@ namespace LikeChecker
             return sEnding;
         }
 
-        void InvaindText(Control c)
+        void InvalidText(Control c)
         {
             SolidColorBrush brush = new SolidColorBrush();
             ColorAnimation an = new ColorAnimation(Colors.White, (Color)ColorConverter.ConvertFromString("#ff8e8e"), new Duration(TimeSpan.FromMilliseconds(80)));
@@ -331,7 +331,7 @@ namespace LikeChecker
                 MoveGrid(-450, 250, grid_Main);
             }
             else
-                InvaindText(text_ID);
+                InvalidText(text_ID);
             label_Status.Text = "";
             listbox_Links.Visibility = System.Windows.Visibility.Hidden;
             btn_Save.Visibility = System.Windows.Visibility.Hidden;        
